@@ -1,6 +1,5 @@
-// The start program: it does the mod loader's part, creating the plugin on a game object so that
-// Awake runs, then Update every frame and OnDestroy at quit, and plays the local player, one action
-// a line from standard input.
+// The start program: it loads the plugin as the mod loader does and plays the local player, one
+// action a line from standard input.
 using System;
 using System.Globalization;
 using System.Linq;

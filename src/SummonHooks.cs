@@ -109,8 +109,7 @@ namespace SkeletonChoice
             return Array.ConvertAll(prefabs, Item);
         }
 
-        // An empty entry gives null, which still takes its draw. The slot is the item type, as the
-        // game gives one chance item of each type.
+        // An empty entry still takes its draw. The game gives one chance item of each item type.
         private static EquipmentItem Item(GameObject prefab)
         {
             if (prefab == null)

@@ -70,7 +70,7 @@ namespace SkeletonChoice
             return view != null && view.IsValid() ? view.GetZDO() : null;
         }
 
-        // The game lists loaded characters only.
+        // Loaded stays true: the game lists loaded characters only.
         private static SummonSnapshot Snapshot(Character character, ZDO zdo)
         {
             MonsterAI ai = character.GetComponent<MonsterAI>();

@@ -12,8 +12,7 @@ using Xunit;
 
 namespace SkeletonChoice.Tests
 {
-    // Loads the plugin from a config file as the mod loader does, beside a local player, and keeps
-    // what is written to the console.
+    // The plugin loaded as the mod loader does, a local player, and the console output.
     internal sealed class Host : IDisposable
     {
         private readonly TextWriter console = Console.Out;
@@ -114,29 +113,32 @@ namespace SkeletonChoice.Tests
         }
 
         [Fact]
-        public void MissingSpiritsFillEachSpeciesIncludingReservationsThenBlock()
+        public void MissingSpiritsFillEachSpeciesInRoundsWithReservationsThenBlock()
         {
             using Host host = new Host();
-            host.Cast(GameWorld.SpiritCaller);
+            GameWorld.Cast(host.Player, GameWorld.SpiritCaller, 2);
             // Two casts in flight at once: the second sees the first's reservation.
             host.Player.StartAttack(null, false);
             host.Player.StartAttack(null, false);
-            host.Cast(GameWorld.SpiritCaller);
+            for (int cast = 0; cast < 5; ++cast)
+                GameWorld.Cast(host.Player, GameWorld.SpiritCaller, 2);
 
-            Assert.False(host.Cast(GameWorld.SpiritCaller));
+            Assert.False(GameWorld.Cast(host.Player, GameWorld.SpiritCaller, 2));
             Assert.Contains("Center: All spirit slots for this staff are filled or reserved.", host.Output);
-            Assert.Equal(new[] { "Bjorn_spiritcaller", "Moose_spiritcaller", "Wolf_spiritcaller", "Boar_spiritcaller" }, Character.GetAllCharacters().Skip(1).Select(spirit => spirit.gameObject.name));
+            string[] round = { "Bjorn_spiritcaller", "Moose_spiritcaller", "Wolf_spiritcaller", "Boar_spiritcaller" };
+            Assert.Equal(round.Concat(round), Character.GetAllCharacters().Skip(1).Select(spirit => spirit.gameObject.name));
         }
 
         [Fact]
         public void SpiritsStopAtTheFollowDistanceAndSkeletonsAtThree()
         {
-            using Host host = new Host("[1 - General]\nSpirit follow distance = 8\n");
+            using Host host = new Host("[1 - General]\nSpirit follow distance = 8\nSkeleton type = Warrior\n");
             host.Cast(GameWorld.DeadRaiser);
             host.Cast(GameWorld.SpiritCaller);
             host.Walk(20f, 10f);
 
             Assert.Equal(new[] { 17f, 12f }, Character.GetAllCharacters().Skip(1).Select(summon => MathF.Round(summon.transform.position.x, 3)));
+            Assert.DoesNotContain("Skeleton type", host.Output);
         }
 
         [Fact]
