@@ -264,7 +264,7 @@ public sealed class Player : Humanoid
 
 public static class SpawnSystem
 {
-    // Without a range, as the game counts it then.
+    // Asked without a range, which counts every loaded instance.
     public static int GetNrOfInstances(GameObject prefab, Vector3 center)
     {
         return Character.GetAllCharacters().FindAll(character => character.gameObject.name == prefab.name).Count;
