@@ -580,9 +580,9 @@ internal static class SpiritFollowDistance
         if (zdo == null || !SpiritCaller.TryGetSpecies(zdo.GetPrefab(), out _))
             return VanillaDistance;
 
-        long local_id = local.GetPlayerID();
+        long localId = local.GetPlayerID();
         // A player id of 0 never matches, so summons without a summoner value cannot pass.
-        if (local_id == 0 || zdo.GetLong(SummonIndicator.SummonerKey) != local_id)
+        if (localId == 0 || zdo.GetLong(SummonIndicator.SummonerKey) != localId)
             return VanillaDistance;
 
         return configured;
