@@ -420,7 +420,7 @@ internal static class SpiritCaller
         cast = null;
         SpiritMode[] candidates = Candidates(ability.m_spawnPrefab);
         // No known spirit prefab, so the cast stays fully vanilla and cast remains null.
-        if (Array.Exists(candidates, x => x >= SpiritMode.Bear && x <= SpiritMode.Boar) == false)
+        if (!Array.Exists(candidates, x => x >= SpiritMode.Bear && x <= SpiritMode.Boar))
             return true;
 
         // occupied is built only for Missing, which is what Choose requires.
@@ -506,7 +506,7 @@ internal static class SpiritCaller
                 return true;
 
             SpiritMode[] candidates = Candidates(ability.m_spawnPrefab);
-            if (Array.Exists(candidates, x => x >= SpiritMode.Bear && x <= SpiritMode.Boar) == false)
+            if (!Array.Exists(candidates, x => x >= SpiritMode.Bear && x <= SpiritMode.Boar))
                 return true;
 
             Dictionary<SpiritMode, int> occupied = mode == SpiritMode.Missing ? Occupied(local) : null;
