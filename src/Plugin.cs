@@ -282,7 +282,7 @@ public sealed class Plugin : BaseUnityPlugin
             SummonHooks.VerifyHooks();
             harmony = new Harmony(PluginGuid);
             harmony.PatchAll(typeof(Plugin).Assembly);
-            Logger.LogInfo("Summon Choise 1.0.0 loaded. Dead Raiser and Spirit Caller hooks verified.");
+            Logger.LogInfo(PluginName + " " + PluginVersion + " loaded. Dead Raiser and Spirit Caller hooks verified.");
         }
         catch (Exception exception)
         {
@@ -290,7 +290,7 @@ public sealed class Plugin : BaseUnityPlugin
                 harmony.UnpatchSelf();
 
             modEnabled.Value = false;
-            Logger.LogError("Summon Choise disabled: summoning hooks are incompatible. " + exception);
+            Logger.LogError(PluginName + " disabled: summoning hooks are incompatible. " + exception);
         }
     }
 
